@@ -103,7 +103,7 @@ namespace file_sent
             while(true)
             {
                 //数据库连接链接
-                string connStr = "server= 203.0.113.10;port=3306;database=usersql;user=admin;password=<password>";
+                string connStr = Environment.GetEnvironmentVariable("FILE_SENT_CONNSTR") ?? "server= 203.0.113.10;port=3306;database=usersql;user=admin;password=<password>";
                
                 bool flag = false;
                 //尝试连接数据库
@@ -154,11 +154,11 @@ namespace file_sent
                                 //写console输出文件路径
                                 Console.WriteLine(filefullpath);
                                 //文件本身名称
-                                string fileName = file.Split('\\')[4];
+                                string fileName = file.Split('\\', '/')[4];
                                 //字幕文件类型
-                                string fileDir = file.Split('\\')[2];
+                                string fileDir = file.Split('\\', '/')[2];
                                 //文件使用类型
-                                string uploadfiles = file.Split('\\')[3];
+                                string uploadfiles = file.Split('\\', '/')[3];
                               
                                 //文件应用名称
                                 string app_Name = "";
