@@ -133,10 +133,10 @@ namespace file_sent
                     //db数据库中相应字段列表
                     string columnName = "filefullpath";
                     string tableName = "file_sent";
-                    // On a MySqlException this returns an empty or partial list, and every scanned
-                    // file then counts as new.
+                    // On a MySqlException this returns null, and no scanned file counts as new
+                    // this cycle.
                     List<string> dbFileListTemp = GetColumnData(connStr, columnName, tableName);
-                    var dbFileList = dbFileListTemp.ToArray();
+                    var dbFileList = dbFileListTemp?.ToArray() ?? allFileList;
                     //查找文件内容中未存储的文件
                     var newFiles = allFileList.Except(dbFileList);
                     var newFilesArray = newFiles.ToArray();
@@ -179,9 +179,8 @@ namespace file_sent
 
                                 string fileExtension = Path.GetExtension(file);
 
-                                // The comparison is case-sensitive, so only these three spellings
-                                // count as audio.
-                                if (fileExtension == ".wav" || fileExtension == ".mp3" || fileExtension == ".MP3")
+                                // The comparison ignores case, as the file search does on Windows.
+                                if (fileExtension.Equals(".wav", StringComparison.OrdinalIgnoreCase) || fileExtension.Equals(".mp3", StringComparison.OrdinalIgnoreCase))
                                 {
                                     fileDir_wav_mp3 = true;
                                 }
@@ -208,10 +207,10 @@ namespace file_sent
                                 string source_dir = Path.GetDirectoryName(file);
                                 string languageFilePath = "";
                                 string languageFilePath_answer = "";
-                                if (Path.Exists(source_dir))
+                                if (File.Exists(Path.Combine(source_dir, "lang.ini")))
                                 {
                                     // lang.ini comes from the same folder as the file, and its
-                                    // whole text is stored as api_set.
+                                    // whole text is stored as api_set; without one api_set is empty.
                                     languageFilePath = Path.Combine(source_dir, "lang.ini");
                                     languageFilePath_answer = File.ReadAllText(languageFilePath);
                                 }
@@ -264,7 +263,8 @@ namespace file_sent
         }
         /// <summary>
         /// columnName and tableName are placed into the SQL text directly, because identifiers
-        /// cannot be bound as parameters. NULL values are left out of the list.
+        /// cannot be bound as parameters. NULL values are left out of the list. Returns null when the
+        /// query fails.
         /// </summary>
         private static List<string> GetColumnData(string connStr, string columnName, string tableName)
         {
@@ -292,7 +292,7 @@ namespace file_sent
                 }
             }
             catch (MySqlException)
-            { }
+            { columnValues = null; }
             return columnValues;
         }
         public static async Task Datainsert(string connStr, string clientName, string filefullpath, string app_Name, string api_name, string api_set, string issent, string issuccess, int token_consumption, string errorlogPath_1)

@@ -35,6 +35,7 @@ namespace file_sent.Tests
                 Drop(@"C:\FtpFolder\multilang_subtitle\puncsrt/alice/c.srt", "7", "multilang_subtitle", "hy-mt2-pro"),
                 Drop(@"C:\FtpFolder\multilang_txt\txt/bob/d.txt", "9", "multilang_txt", "hy-mt2-pro"),
                 Drop(@"C:\FtpFolder\txt\uploadfiles/alice/e.mp3", "7", "txt", "音频转码"),
+                Drop(@"C:\FtpFolder\subtitle\uploadfiles/bob/g.wav", "9", "subtitle", "音频转码", withLang: false),
             };
             string unknown = @"C:\FtpFolder\subtitle\transfiles/carol/f.wav";
             Drop(unknown, "", "", "");
@@ -71,6 +72,21 @@ namespace file_sent.Tests
         }
 
         [Fact]
+        public void Service_registers_nothing_when_the_file_list_cannot_be_read()
+        {
+            Sql("CREATE USER IF NOT EXISTS writer; GRANT SELECT ON usersql.user_info TO writer; GRANT INSERT ON usersql.file_sent TO writer");
+            Drop(@"C:\FtpFolder\subtitle\transfiles/alice/a.wav", "7", "subtitle", "语音识别");
+
+            Start(new MySqlConnectionStringBuilder(ConnStr) { UserID = "writer" }.ConnectionString);
+            Assert.True(WaitFor(() => Directory.Exists(Path.Combine(dir, @"C:\FtpFolder\\errorlog\errorlog1"))));
+            Thread.Sleep(3000);
+
+            Assert.False(File.Exists(Path.Combine(dir, @"C:\FtpFolder\errorlog\generalerrorlog.txt")));
+            Assert.Empty(Rows());
+            Assert.False(service.HasExited);
+        }
+
+        [Fact]
         public async Task Debasecheck_gives_the_user_id_of_a_known_name_only()
         {
             Assert.Equal("9", await File_sentdatamgt.Debasecheck(ConnStr, "bob"));
@@ -88,14 +104,17 @@ namespace file_sent.Tests
             Assert.Contains("传入数据错误/in/alice/b.wav/数据有空项", File.ReadAllText(Path.Combine(errorlog, "alice", "errorlog1.txt")));
         }
 
-        // Puts an empty file and the lang.ini beside it in the working folder; returns the row it should get.
-        string Drop(string file, string userId, string appName, string apiName)
+        // Puts an empty file and, with withLang, the lang.ini beside it in the working folder; returns the row it should get.
+        string Drop(string file, string userId, string appName, string apiName, bool withLang = true)
         {
             string path = Path.Combine(dir, file);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, "");
-            string lang = "src=zh\ndst=en " + file;
-            File.WriteAllText(Path.Combine(Path.GetDirectoryName(path), "lang.ini"), lang);
+            string lang = withLang ? "src=zh\ndst=en " + file : "";
+            if (withLang)
+            {
+                File.WriteAllText(Path.Combine(Path.GetDirectoryName(path), "lang.ini"), lang);
+            }
             return $"{file}|{userId}|{appName}|{apiName}|{lang}|false|false|0";
         }
 
