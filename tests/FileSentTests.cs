@@ -110,9 +110,10 @@ namespace file_sent.Tests
             string path = Path.Combine(dir, file);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, "");
-            string lang = withLang ? "src=zh\ndst=en " + file : "";
+            string lang = "";
             if (withLang)
             {
+                lang = "src=zh\ndst=en " + file;
                 File.WriteAllText(Path.Combine(Path.GetDirectoryName(path), "lang.ini"), lang);
             }
             return $"{file}|{userId}|{appName}|{apiName}|{lang}|false|false|0";
