@@ -153,15 +153,15 @@ namespace file_sent
                                 string filefullpath = file;
                                 //写console输出文件路径
                                 Console.WriteLine(filefullpath);
-                                //文件本身名称
-                                string fileName = file.Split('\\', '/')[4];
+                                //用户名
+                                string clientName = file.Split('\\', '/')[4];
                                 //字幕文件类型
                                 string fileDir = file.Split('\\', '/')[2];
                                 //文件使用类型
                                 string uploadfiles = file.Split('\\', '/')[3];
                               
-                                //文件应用名称
-                                string app_Name = "";
+                                //接口名称
+                                string api_name = "";
 
                                 bool fileDir_wav_mp3 = false;
                                 bool fileLang = false;
@@ -187,32 +187,32 @@ namespace file_sent
                                 //文件应用类型
                                 if(fileDir_wav_mp3 == true && fileLang != false && !fileuploadifEN)
                                 {
-                                    app_Name = "语音识别/hy-mt2-pro";
+                                    api_name = "语音识别/hy-mt2-pro";
                                 }
                                 else if (fileDir_wav_mp3 == false && fileLang != false && !fileuploadifEN)
                                 {
-                                    app_Name = "hy-mt2-pro";
+                                    api_name = "hy-mt2-pro";
                                 }
                                 else if (fileDir_wav_mp3 == true && fileLang == false && !fileuploadifEN)
                                 {
-                                    app_Name = "语音识别";
+                                    api_name = "语音识别";
                                 }
                                 else if (fileuploadifEN)
                                 {
-                                    app_Name = "音频转码";
+                                    api_name = "音频转码";
                                 }
 
 
                                 //用户名数据在File_sent表格对应字段为，目前可见数据source_dir存储的用户名在user_info表中对应userid
                                 string source_dir = Path.GetDirectoryName(file);
                                 string languageFilePath = "";
-                                string languageFilePath_answer = "";
+                                string api_set = "";
                                 if (File.Exists(Path.Combine(source_dir, "lang.ini")))
                                 {
                                     // lang.ini comes from the same folder as the file, and its
                                     // whole text is stored as api_set; without one api_set is empty.
                                     languageFilePath = Path.Combine(source_dir, "lang.ini");
-                                    languageFilePath_answer = File.ReadAllText(languageFilePath);
+                                    api_set = File.ReadAllText(languageFilePath);
                                 }
 
                                 //在files_sent表中，下列数据存储的是0/1，链接数据库方法中的数据只能为string类型，此处字段暂时全存储为“false”
@@ -221,7 +221,7 @@ namespace file_sent
 
                                 int token_consumption = 0;
                                 //存储结果到数据库
-                                Datainsert(connStr, fileName, filefullpath, fileDir, app_Name, languageFilePath_answer, issent, issuccess, token_consumption, errorlogPath_1);
+                                Datainsert(connStr, clientName, filefullpath, fileDir, api_name, api_set, issent, issuccess, token_consumption, errorlogPath_1);
                             }
                         }
                     }
