@@ -158,23 +158,23 @@ namespace file_sent
                                 //字幕文件类型
                                 string fileDir = file.Split('\\', '/')[2];
                                 //文件使用类型
-                                string uploadfiles = file.Split('\\', '/')[3];
+                                string fileUseType = file.Split('\\', '/')[3];
                               
                                 //接口名称
                                 string api_name = "";
 
                                 bool fileDir_wav_mp3 = false;
                                 bool fileLang = false;
-                                bool fileuploadifEN = false;
+                                bool fileUpload = false;
 
                                 if (fileDir == "multilang_subtitle" || fileDir == "multilang_txt")
                                 {
                                     fileLang = true;
                                 }
 
-                                if (uploadfiles == "uploadfiles")
+                                if (fileUseType == "uploadfiles")
                                 {
-                                    fileuploadifEN = true;
+                                    fileUpload = true;
                                 }
 
                                 string fileExtension = Path.GetExtension(file);
@@ -185,19 +185,19 @@ namespace file_sent
                                     fileDir_wav_mp3 = true;
                                 }
                                 //文件应用类型
-                                if(fileDir_wav_mp3 == true && fileLang != false && !fileuploadifEN)
+                                if(fileDir_wav_mp3 && fileLang && !fileUpload)
                                 {
                                     api_name = "语音识别/hy-mt2-pro";
                                 }
-                                else if (fileDir_wav_mp3 == false && fileLang != false && !fileuploadifEN)
+                                else if (!fileDir_wav_mp3 && fileLang && !fileUpload)
                                 {
                                     api_name = "hy-mt2-pro";
                                 }
-                                else if (fileDir_wav_mp3 == true && fileLang == false && !fileuploadifEN)
+                                else if (fileDir_wav_mp3 && !fileLang && !fileUpload)
                                 {
                                     api_name = "语音识别";
                                 }
-                                else if (fileuploadifEN)
+                                else if (fileUpload)
                                 {
                                     api_name = "音频转码";
                                 }
