@@ -135,11 +135,9 @@ namespace file_sent
                     string tableName = "file_sent";
                     // On a MySqlException this returns null, and no scanned file counts as new
                     // this cycle.
-                    List<string> dbFileListTemp = GetColumnData(connStr, columnName, tableName);
-                    var dbFileList = dbFileListTemp?.ToArray() ?? allFileList;
+                    var dbFileList = GetColumnData(connStr, columnName, tableName)?.ToArray() ?? allFileList;
                     //查找文件内容中未存储的文件
-                    var newFiles = allFileList.Except(dbFileList);
-                    var newFilesArray = newFiles.ToArray();
+                    var newFilesArray = allFileList.Except(dbFileList).ToArray();
 
                     if (newFilesArray.Length != 0)
                     {
@@ -403,8 +401,7 @@ namespace file_sent
                                 // so the last row read wins.
                                 while (reader.Read())
                                 {
-                                    int id = reader.GetInt32("user_id");
-                                    userid = id.ToString();
+                                    userid = reader.GetInt32("user_id").ToString();
                                 }
                             }
                         }
