@@ -16,7 +16,7 @@ namespace file_sent
             //服务器基础路径
             string basepath = "C:\\FtpFolder\\";
             //错误日志路径
-            string errorlogPath_1 = @"C:\FtpFolder\\errorlog\errorlog1";
+            string errorlogPath_1 = @"C:\FtpFolder\errorlog\errorlog1";
             string errorlogPath_2 = @"C:\FtpFolder\errorlog\generalerrorlog.txt";
             //六个文件路径
             string subtitle = basepath + "subtitle" + "\\transfiles";
@@ -394,7 +394,7 @@ namespace file_sent
                         string query1 = "SELECT * FROM user_info WHERE user_name = @username";
                         using (MySqlCommand cmd1 = new MySqlCommand(query1, conn))
                         {
-                            cmd1.Parameters.AddWithValue("@UserName", clientName);
+                            cmd1.Parameters.AddWithValue("@username", clientName);
                             using(MySqlDataReader reader = cmd1.ExecuteReader())
                             {
                                 // When several rows share the name, each pass overwrites userid,

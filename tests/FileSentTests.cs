@@ -46,7 +46,7 @@ namespace file_sent.Tests
             Thread.Sleep(11000);
 
             Assert.Equal(expected, Rows());
-            string log = File.ReadAllText(Path.Combine(dir, @"C:\FtpFolder\\errorlog\errorlog1", "carol", "errorlog1.txt"));
+            string log = File.ReadAllText(Path.Combine(dir, @"C:\FtpFolder\errorlog\errorlog1", "carol", "errorlog1.txt"));
             Assert.Contains("传入数据错误/" + unknown + "/数据有空项", log);
         }
 
@@ -65,7 +65,7 @@ namespace file_sent.Tests
             Assert.False(service.HasExited);
             foreach (string folder in new[] { @"subtitle\transfiles", @"txt\transfiles", @"multilang_subtitle\transfiles",
                 @"multilang_txt\transfiles", @"multilang_subtitle\puncsrt", @"multilang_txt\txt", @"subtitle\uploadfiles",
-                @"multilang_subtitle\uploadfiles", @"txt\uploadfiles", @"multilang_txt\uploadfiles", @"\errorlog\errorlog1" })
+                @"multilang_subtitle\uploadfiles", @"txt\uploadfiles", @"multilang_txt\uploadfiles", @"errorlog\errorlog1" })
             {
                 Assert.True(Directory.Exists(Path.Combine(dir, @"C:\FtpFolder\" + folder)), folder);
             }
@@ -78,7 +78,7 @@ namespace file_sent.Tests
             Drop(@"C:\FtpFolder\subtitle\transfiles/alice/a.wav", "7", "subtitle", "语音识别");
 
             Start(new MySqlConnectionStringBuilder(ConnStr) { UserID = "writer" }.ConnectionString);
-            Assert.True(WaitFor(() => Directory.Exists(Path.Combine(dir, @"C:\FtpFolder\\errorlog\errorlog1"))));
+            Assert.True(WaitFor(() => Directory.Exists(Path.Combine(dir, @"C:\FtpFolder\errorlog\errorlog1"))));
             Thread.Sleep(3000);
 
             Assert.False(File.Exists(Path.Combine(dir, @"C:\FtpFolder\errorlog\generalerrorlog.txt")));
